@@ -1,0 +1,99 @@
+namespace CaretakerAgents
+{
+    using System;
+    using Microsoft.Exchange.Data;
+    using Microsoft.Exchange.Data.Mime;
+    using Microsoft.Exchange.Data.Transport;
+    using Microsoft.Exchange.Data.Transport.Smtp;
+    using Microsoft.Exchange.Data.Transport.Email;
+    using Caretaker.Net20;
+    using System.IO;
+
+    public class CaretakerTransportAgent : SmtpReceiveAgent
+    {
+        public CaretakerTransportAgent()
+        {
+            OnEndOfData += new EndOfDataEventHandler(CaretakerEndOfDataHandler);
+        }
+
+        /// <summary>
+        /// Runs once the full message has arrived, so the classifier sees every header and body
+        /// part.
+        /// </summary>
+        void CaretakerEndOfDataHandler(ReceiveMessageEventSource source, EndOfDataEventArgs e)
+        {
+	    int id = 0;
+	    double score = 0.0;
+	    string checker = string.Empty;
+	    string report = string.Empty;
+	    string status = string.Empty;
+            string checkerHeader = "X-Spam-Checker-Version";
+            string reportHeader = "X-Spam-Report";
+            string statusHeader = "X-Spam-Status";
+
+            try
+            {
+                Stream mail = new MemoryStream();
+                // The whole MIME document is serialised into memory and handed over as one string,
+                // so memory use grows with message size.
+                e.MailItem.Message.MimeDocument.WriteTo(mail);
+                mail.Flush();
+                mail.Position = 0;
+                StreamReader sMail = new StreamReader(mail);
+                string nMail = sMail.ReadToEnd();
+
+                using (AntispamClient classify = new AntispamClient())
+                {
+                    // Headers are only touched when classification succeeds; on failure the
+                    // message passes on unchanged.
+                    if (classify.ClassifyMessage(nMail, 120000, ref id, ref score,
+                                    ref checker, ref report, ref status))
+                    {
+                        MimeDocument email = e.MailItem.Message.MimeDocument;
+                        HeaderList rHeaders = email.RootPart.Headers;
+                        // FindFirst removes just one copy of each header, so a message carrying
+                        // duplicates keeps the rest.
+                        Header eC = rHeaders.FindFirst(checkerHeader);
+                        Header eR = rHeaders.FindFirst(reportHeader);
+                        Header eS = rHeaders.FindFirst(statusHeader);
+
+                        if (eC != null)
+                            eC.RemoveFromParent();
+                        if (eR != null)
+                            eR.RemoveFromParent();
+                        if (eS != null)
+                            eS.RemoveFromParent();
+
+                        // Taken after the removals so the new headers land at the top of the root
+                        // part.
+                        MimeNode mn = rHeaders.FirstChild;
+
+                        TextHeader hC = new TextHeader(checkerHeader, checker);
+                        // Folding whitespace in the report is stripped so it fits in a single
+                        // header value.
+                        report = report.Replace("\r\n\t", "");
+                        TextHeader hR = new TextHeader(reportHeader, report);
+                        string txtScore;
+                        // A score of exactly 10.0 gives "Yes"; for example 9.95 prints as "No,
+                        // Score=10.0 (Required=10.0)".
+                        if (score < 10)
+                        {
+                            txtScore = String.Format("{0}, Score={1:0.0} (Required={2:0.0})", "No", score, 10.0);
+                        }
+                        else
+                        {
+                            txtScore = String.Format("{0}, Score={1:0.0} (Required={2:0.0})", "Yes", score, 10.0);
+                        }
+                        TextHeader hS = new TextHeader(statusHeader, txtScore);
+                        rHeaders.InsertBefore(hC, mn);
+                        rHeaders.InsertBefore(hR, mn);
+                        rHeaders.InsertBefore(hS, mn);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
