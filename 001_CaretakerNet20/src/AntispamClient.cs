@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Caretaker.Net20
 {
@@ -9,9 +10,11 @@ namespace Caretaker.Net20
         /// </summary>
         private unsafe Caretaker.Antispam.AntispamClient* _client;
 
-        public AntispamClient()
+        public unsafe AntispamClient()
         {
-
+            _client = (Caretaker.Antispam.AntispamClient*)Marshal.AllocHGlobal(sizeof(Caretaker.Antispam.AntispamClient));
+            // spamd's own default port, on this machine.
+            _client->Port = 783;
         }
 
         #region IDisposable Members
