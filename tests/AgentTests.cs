@@ -38,7 +38,8 @@ namespace Tests
         [Fact]
         public void SpamGetsTheVerdictHeadersAtTheTopAndLosesTheOldOnes()
         {
-            string output = Host.Run(new CaretakerAgentFactory(), new SmtpServer(), File.ReadAllText("gtube.eml"), "user@example.com");
+            string old = "X-Spam-Status: No, Score=0.0 (Required=10.0)\r\n";
+            string output = Host.Run(new CaretakerAgentFactory(), new SmtpServer(), old + old + File.ReadAllText("gtube.eml"), "user@example.com");
             string[] lines = output.Split(new string[] { "\r\n" }, System.StringSplitOptions.None);
 
             Assert.StartsWith("X-Spam-Checker-Version: SpamAssassin", lines[0]);

@@ -51,18 +51,27 @@ namespace CaretakerAgents
                     {
                         MimeDocument email = e.MailItem.Message.MimeDocument;
                         HeaderList rHeaders = email.RootPart.Headers;
-                        // FindFirst removes just one copy of each header, so a message carrying
-                        // duplicates keeps the rest.
+                        // FindFirst finds one copy at a time, so each header is looked up again
+                        // until a message carrying duplicates keeps none.
                         Header eC = rHeaders.FindFirst(checkerHeader);
                         Header eR = rHeaders.FindFirst(reportHeader);
                         Header eS = rHeaders.FindFirst(statusHeader);
 
-                        if (eC != null)
+                        while (eC != null)
+                        {
                             eC.RemoveFromParent();
-                        if (eR != null)
+                            eC = rHeaders.FindFirst(checkerHeader);
+                        }
+                        while (eR != null)
+                        {
                             eR.RemoveFromParent();
-                        if (eS != null)
+                            eR = rHeaders.FindFirst(reportHeader);
+                        }
+                        while (eS != null)
+                        {
                             eS.RemoveFromParent();
+                            eS = rHeaders.FindFirst(statusHeader);
+                        }
 
                         // Taken after the removals so the new headers land at the top of the root
                         // part.

@@ -104,21 +104,25 @@ namespace ValbeNor
                                 Header oldReport = headers.FindFirst("X-Spam-Report");
                                 Header oldStatus = headers.FindFirst("X-Spam-Status");
                                 Header oldSCL = headers.FindFirst("X-MS-Exchange-Organization-SCL");
-                                if (oldChecker != null)
+                                while (oldChecker != null)
                                 {
                                     oldChecker.RemoveFromParent();
+                                    oldChecker = headers.FindFirst("X-Spam-Checker-Version");
                                 }
-                                if (oldReport != null)
+                                while (oldReport != null)
                                 {
                                     oldReport.RemoveFromParent();
+                                    oldReport = headers.FindFirst("X-Spam-Report");
                                 }
-                                if (oldStatus != null)
+                                while (oldStatus != null)
                                 {
                                     oldStatus.RemoveFromParent();
+                                    oldStatus = headers.FindFirst("X-Spam-Status");
                                 }
-                                if (oldSCL != null)
+                                while (oldSCL != null)
                                 {
                                     oldSCL.RemoveFromParent();
+                                    oldSCL = headers.FindFirst("X-MS-Exchange-Organization-SCL");
                                 }
 
                                 // Captured after the old headers are removed, so every insert
