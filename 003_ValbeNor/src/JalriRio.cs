@@ -201,9 +201,10 @@ namespace ValbeNor
             bool value = false;
             bool notify = true;
             DateTime now, earlier = DateTime.UtcNow;
+            RegistryKey regkey = null;
             try {
                 // Determine whether we should notify our customers of a problem with their license.
-                RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Telnora\MailDefender\Antispam\");
+                regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Telnora\MailDefender\Antispam\");
                 if (regkey != null)
                 {
                     string regDate = regkey.GetValue("LastNotificationUtc", "").ToString();
@@ -262,6 +263,13 @@ namespace ValbeNor
                 }
             }
             catch (Exception) {
+            }
+            finally {
+                // Also close the key when building or submitting the notice throws.
+                if (regkey != null)
+                {
+                    regkey.Close();
+                }
             }
             return value;
         }
