@@ -15,7 +15,7 @@ namespace ValbeNor
         public override SmtpReceiveAgent CreateAgent(SmtpServer server)
         {
             // Return our agent
-            return new JalriRio(server);
+            return new TelnoraTransportAgent(server);
         }
     }
 }

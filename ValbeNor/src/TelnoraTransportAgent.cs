@@ -13,9 +13,9 @@ using System.IO;
 namespace ValbeNor
 {
     /// <summary>
-    /// JalriRio is an SMTP transport agent that sccans incoming messages and flags messages suspected of being spam.
+    /// TelnoraTransportAgent is an SMTP transport agent that scans incoming messages and flags messages suspected of being spam.
     /// </summary>
-    public class JalriRio : SmtpReceiveAgent
+    public class TelnoraTransportAgent : SmtpReceiveAgent
     {
         /// <summary>
         /// Static and overwritten by every agent instance, because the static SendNotification
@@ -26,7 +26,7 @@ namespace ValbeNor
         /// <summary>
         /// Constructor for our transport agent
         /// </summary>
-        public JalriRio(SmtpServer server)
+        public TelnoraTransportAgent(SmtpServer server)
         {
             _server = server;
             // Hook the event
