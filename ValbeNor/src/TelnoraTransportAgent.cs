@@ -200,7 +200,7 @@ namespace ValbeNor
         {
             bool value = false;
             bool notify = true;
-            DateTime now, earlier = DateTime.UtcNow;
+            DateTime earlier, now = DateTime.UtcNow;
             RegistryKey regkey = null;
             try {
                 // Determine whether we should notify our customers of a problem with their license.
@@ -211,10 +211,10 @@ namespace ValbeNor
                     // The round-trip "s" pattern and invariant culture must match the format
                     // written below, or the stored time never parses and the 4-hour limit is
                     // ignored.
-                    if (!string.IsNullOrEmpty(regDate) && DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out now))
+                    if (!string.IsNullOrEmpty(regDate) && DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out earlier))
                     {
                         // Has it been at least 4 hours since the last notification was sent?
-                        if (earlier.Subtract(now).TotalHours < 4.0)
+                        if (now.Subtract(earlier).TotalHours < 4.0)
                         {
                             notify = false;
                             // A suppressed notice still counts as success for the return value.
@@ -253,7 +253,7 @@ namespace ValbeNor
                             _server.SubmitMessage(message);
 
                             // Update our registry time notification.
-                            regkey.SetValue("LastNotificationUtc", earlier.ToString("s"));
+                            regkey.SetValue("LastNotificationUtc", now.ToString("s"));
                             value = true;
                         }
                     }
@@ -364,23 +364,23 @@ namespace ValbeNor
             try {
                 using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Telnora\MailDefender\Antispam\"))
                 {
-                    DateTime now, earlier = DateTime.UtcNow;
+                    DateTime earlier, now = DateTime.UtcNow;
 
                     string regDate = regkey.GetValue("LastLdapCheck", "").ToString();
                     if (string.IsNullOrEmpty(regDate))
                     {
                         regkey.SetValue("LdapAvailable", (ldapAvailable) ? 1 : 0);
-                        regkey.SetValue("LastLdapCheck", earlier.ToString("s"));
+                        regkey.SetValue("LastLdapCheck", now.ToString("s"));
                     }
-                    else if (DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out now))
+                    else if (DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out earlier))
                     {
                         // The stored state only changes when the last check is at least 2 hours
                         // old, or when no check has been recorded. A failure within 2 hours of a
                         // recorded success is not saved.
-                        if (earlier.Subtract(now).TotalHours >= 2.0)
+                        if (now.Subtract(earlier).TotalHours >= 2.0)
                         {
                             regkey.SetValue("LdapAvailable", (ldapAvailable) ? 1 : 0);
-                            regkey.SetValue("LastLdapCheck", earlier.ToString("s"));
+                            regkey.SetValue("LastLdapCheck", now.ToString("s"));
                         }
                     }
                 }
@@ -401,16 +401,16 @@ namespace ValbeNor
                     int ldapAvailable = (int)regkey.GetValue("LdapAvailable", 1);
                     if (ldapAvailable == 0)
                     {
-                        DateTime now, earlier = DateTime.UtcNow;
+                        DateTime earlier, now = DateTime.UtcNow;
 
                         string regDate = regkey.GetValue("LastLdapCheck", "").ToString();
                         // An unparseable or missing LastLdapCheck leaves value true, so the
                         // directory is tried again.
-                        if (!string.IsNullOrEmpty(regDate) && DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out now))
+                        if (!string.IsNullOrEmpty(regDate) && DateTime.TryParseExact(regDate, "s", new System.Globalization.CultureInfo(""), System.Globalization.DateTimeStyles.AdjustToUniversal, out earlier))
                         {
                             // After a recorded failure, lookups are skipped for 2 hours. For
                             // example, a failure at 08:00 UTC blocks lookups until 10:00 UTC.
-                            if (earlier.Subtract(now).TotalHours < 2.0)
+                            if (now.Subtract(earlier).TotalHours < 2.0)
                             {
                                 value = false;
                             }
