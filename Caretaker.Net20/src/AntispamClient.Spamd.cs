@@ -30,7 +30,7 @@ namespace Caretaker.Net20
         /// Asks spamd for the headers it would add to the message. Any failure returns false and
         /// leaves the ref values as they were.
         /// </summary>
-        public unsafe bool ClassifyMessage(string message, int timeout, ref int id, ref double score,
+        public unsafe bool ClassifyMessage(string message, int timeout, ref int spamProbability, ref double score,
             ref string checker, ref string report, ref string status)
         {
             try
@@ -59,7 +59,7 @@ namespace Caretaker.Net20
                     checker = HeaderValue(answer, "X-Spam-Checker-Version");
                     report = HeaderValue(answer, "X-Spam-Report");
                     status = HeaderValue(answer, "X-Spam-Status");
-                    id = HeaderValue(answer, "X-Spam-Level").Trim().Length;
+                    spamProbability = HeaderValue(answer, "X-Spam-Level").Trim().Length;
                     return true;
                 }
             }

@@ -22,7 +22,7 @@ namespace CaretakerAgents
         /// </summary>
         void CaretakerEndOfDataHandler(ReceiveMessageEventSource source, EndOfDataEventArgs e)
         {
-	    int id = 0;
+	    int spamProbability = 0;
 	    double score = 0.0;
 	    string checker = string.Empty;
 	    string report = string.Empty;
@@ -39,49 +39,49 @@ namespace CaretakerAgents
                 e.MailItem.Message.MimeDocument.WriteTo(mail);
                 mail.Flush();
                 mail.Position = 0;
-                StreamReader sMail = new StreamReader(mail);
-                string nMail = sMail.ReadToEnd();
+                StreamReader reader = new StreamReader(mail);
+                string message = reader.ReadToEnd();
 
                 using (AntispamClient classify = new AntispamClient())
                 {
                     // Headers are only touched when classification succeeds; on failure the
                     // message passes on unchanged.
-                    if (classify.ClassifyMessage(nMail, 120000, ref id, ref score,
+                    if (classify.ClassifyMessage(message, 120000, ref spamProbability, ref score,
                                     ref checker, ref report, ref status))
                     {
                         MimeDocument email = e.MailItem.Message.MimeDocument;
                         HeaderList rHeaders = email.RootPart.Headers;
                         // FindFirst finds one copy at a time, so each header is looked up again
                         // until a message carrying duplicates keeps none.
-                        Header eC = rHeaders.FindFirst(checkerHeader);
-                        Header eR = rHeaders.FindFirst(reportHeader);
-                        Header eS = rHeaders.FindFirst(statusHeader);
+                        Header oldChecker = rHeaders.FindFirst(checkerHeader);
+                        Header oldReport = rHeaders.FindFirst(reportHeader);
+                        Header oldStatus = rHeaders.FindFirst(statusHeader);
 
-                        while (eC != null)
+                        while (oldChecker != null)
                         {
-                            eC.RemoveFromParent();
-                            eC = rHeaders.FindFirst(checkerHeader);
+                            oldChecker.RemoveFromParent();
+                            oldChecker = rHeaders.FindFirst(checkerHeader);
                         }
-                        while (eR != null)
+                        while (oldReport != null)
                         {
-                            eR.RemoveFromParent();
-                            eR = rHeaders.FindFirst(reportHeader);
+                            oldReport.RemoveFromParent();
+                            oldReport = rHeaders.FindFirst(reportHeader);
                         }
-                        while (eS != null)
+                        while (oldStatus != null)
                         {
-                            eS.RemoveFromParent();
-                            eS = rHeaders.FindFirst(statusHeader);
+                            oldStatus.RemoveFromParent();
+                            oldStatus = rHeaders.FindFirst(statusHeader);
                         }
 
                         // Taken after the removals so the new headers land at the top of the root
                         // part.
-                        MimeNode mn = rHeaders.FirstChild;
+                        MimeNode firstHeader = rHeaders.FirstChild;
 
-                        TextHeader hC = new TextHeader(checkerHeader, checker);
+                        TextHeader newChecker = new TextHeader(checkerHeader, checker);
                         // Folding whitespace in the report is stripped so it fits in a single
                         // header value.
                         report = report.Replace("\r\n\t", "");
-                        TextHeader hR = new TextHeader(reportHeader, report);
+                        TextHeader newReport = new TextHeader(reportHeader, report);
                         string txtScore;
                         // A score of exactly 10.0 gives "Yes"; for example 9.95 prints as "No,
                         // Score=10.0 (Required=10.0)".
@@ -93,10 +93,10 @@ namespace CaretakerAgents
                         {
                             txtScore = String.Format("{0}, Score={1:0.0} (Required={2:0.0})", "Yes", score, 10.0);
                         }
-                        TextHeader hS = new TextHeader(statusHeader, txtScore);
-                        rHeaders.InsertBefore(hC, mn);
-                        rHeaders.InsertBefore(hR, mn);
-                        rHeaders.InsertBefore(hS, mn);
+                        TextHeader newStatus = new TextHeader(statusHeader, txtScore);
+                        rHeaders.InsertBefore(newChecker, firstHeader);
+                        rHeaders.InsertBefore(newReport, firstHeader);
+                        rHeaders.InsertBefore(newStatus, firstHeader);
                     }
                 }
             }
