@@ -162,8 +162,7 @@ namespace ValbeNor
                                         {
                                             // The tag is prepended on every spam pass, so a
                                             // message scanned twice gets it twice.
-                                            string subject = "[Telnora] " + e.MailItem.Message.Subject;
-                                            e.MailItem.Message.Subject = subject;
+                                            e.MailItem.Message.Subject = "[Telnora] " + e.MailItem.Message.Subject;
                                         }
                                         regkey.Close();
                                     }
@@ -236,17 +235,13 @@ namespace ValbeNor
 
                         if (!string.IsNullOrEmpty(userEmail))
                         {
-                            string ourSubject = "Telnora: ";
-                            ourSubject = ourSubject + subject;
-
                             EmailMessage message = EmailMessage.Create(Microsoft.Exchange.Data.Transport.Email.BodyFormat.Text);
                             message.To.Add(new EmailRecipient("Telnora Mail Defender", userEmail));
                             // The administrator is both sender and recipient of the notice.
                             message.From = new EmailRecipient("Telnora Mail Defender", userEmail);
-                            message.Subject = ourSubject;
+                            message.Subject = "Telnora: " + subject;
                             message.Importance = Importance.High;
-                            Stream mainStream = message.Body.GetContentWriteStream();
-                            StreamWriter writer = new StreamWriter(mainStream);
+                            StreamWriter writer = new StreamWriter(message.Body.GetContentWriteStream());
                             writer.Write(body);
                             writer.Flush();
                             writer.Close();
