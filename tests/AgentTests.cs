@@ -65,16 +65,16 @@ namespace Tests
         [Fact]
         public void ClassifiesThroughSpamdAndRefusesEveryLicence()
         {
-            int id = 0;
+            int spamProbability = 0;
             double score = 0;
             string checker = string.Empty, report = string.Empty, status = string.Empty;
             string name = string.Empty, key = string.Empty, mailbox = "user";
             bool notify = false;
             AntispamClient client = new AntispamClient();
 
-            Assert.True(client.ClassifyMessage(File.ReadAllText("gtube.eml"), 60000, ref id, ref score, ref checker, ref report, ref status));
+            Assert.True(client.ClassifyMessage(File.ReadAllText("gtube.eml"), 60000, ref spamProbability, ref score, ref checker, ref report, ref status));
             Assert.Equal(1000.0, score);
-            Assert.Equal(50, id);
+            Assert.Equal(50, spamProbability);
             Assert.Contains("\r\n\t", report);
             Assert.StartsWith("Yes, score=1000.0", status);
             Assert.False(client.UserHasLicense(ref mailbox, ref name, ref key, ref notify));
